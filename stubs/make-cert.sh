@@ -17,7 +17,10 @@ if [ "$1" = -tsa ]; then
 fi
 dir=$(mktemp -d)
 trap 'rm -rf "$dir"' EXIT
-openssl req -new -newkey rsa:2048 -nodes -keyout "$dir/cert.key" -out "$dir/cert.csr" -subj "$1" 2>/dev/null
+# Mono drops a private key whose exponent or CRT numbers are shorter than their full length.
+until openssl genrsa -traditional -out "$dir/cert.key" 2048 2>/dev/null && openssl asn1parse -in "$dir/cert.key" |
+  awk -F: '{ n = length($NF) } NR == 5 && n != 512 || NR > 5 && n != 256 { short = 1 } END { exit short }'; do :; done
+openssl req -new -key "$dir/cert.key" -out "$dir/cert.csr" -subj "$1"
 openssl x509 -req -in "$dir/cert.csr" -signkey "$dir/cert.key" -days "${2:-365}" -out "$dir/cert.crt" 2>/dev/null
 certmgr -add -c My "$dir/cert.crt" >/dev/null
 if [ "$3" != nokey ]; then
