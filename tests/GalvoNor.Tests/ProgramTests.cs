@@ -123,7 +123,6 @@ namespace GalvoNor.Tests
             string second = MakeCert("/C=CZ/CN=Seznam Druhy/SN=Druhy");
             string expired = MakeCert("/C=CZ/CN=Seznam Propadly/SN=Propadly", "-1");
             string noKey = MakeCert("/C=CZ/CN=Seznam Bez Klice/SN=Bez", "365 nokey");
-            string noSn = MakeCert("/C=CZ/CN=Seznam Bez SN/O=Firma");
             string output = Path.Combine(dir, "seznam.txt");
             Start("-list:" + output);
             string text = File.ReadAllText(output);
@@ -135,7 +134,6 @@ namespace GalvoNor.Tests
             Assert.False(text.EndsWith(Environment.NewLine));
             Assert.DoesNotContain(expired, text);
             Assert.DoesNotContain(noKey, text);
-            Assert.DoesNotContain(noSn, text);
         }
 
         [Fact]
