@@ -241,9 +241,10 @@ namespace GalvoNor.Tests
             string input = NewFile("smlouva.pdf", "obsah smlouvy");
             string p7s = input + ".p7s";
             string log = input + "_sign_error.log";
+            Action<string> sign = url => Start("-log", "-cert:" + serial, "-tsurl:" + url, "-tsname:razitko", "-tspass:heslo", "-dsign:" + input);
             string tsa = Directory.CreateDirectory(Path.Combine(dir, "tsa")).FullName;
             Run("bash", script + "-tsa \"" + tsa + "\"");
-            WithTimestampServer(tsa, url => Start("-log", "-cert:" + serial, "-tsurl:" + url, "-tsname:razitko", "-tspass:heslo", "-dsign:" + input));
+            WithTimestampServer(tsa, sign);
             SignedCms cms = new SignedCms(new ContentInfo(File.ReadAllBytes(input)), true);
             cms.Decode(File.ReadAllBytes(p7s));
             cms.CheckSignature(true);
@@ -257,7 +258,7 @@ namespace GalvoNor.Tests
             string untrusted = Directory.CreateDirectory(Path.Combine(dir, "tsa-cizi")).FullName;
             Run("bash", script + "-tsa \"" + untrusted + "\"", Directory.CreateDirectory(Path.Combine(dir, "home-cizi")).FullName);
             File.Delete(p7s + ".tsr");
-            WithTimestampServer(untrusted, url => Start("-log", "-cert:" + serial, "-tsurl:" + url, "-tsname:razitko", "-tspass:heslo", "-dsign:" + input));
+            WithTimestampServer(untrusted, sign);
             Assert.True(File.Exists(p7s + ".tsr"));
             Assert.Equal("Nepodařilo se ověřit certifikát razítka.", File.ReadAllText(log));
         }
