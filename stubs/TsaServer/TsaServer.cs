@@ -7,6 +7,7 @@ namespace TsaServer
     using System;
     using System.IO;
     using System.Net;
+    using System.Text;
     using Org.BouncyCastle.Crypto;
     using Org.BouncyCastle.Math;
     using Org.BouncyCastle.OpenSsl;
@@ -25,20 +26,23 @@ namespace TsaServer
             TimeStampResponseGenerator respGen = new TimeStampResponseGenerator(tokenGen, TspAlgorithms.Allowed);
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add(args[0]);
-            listener.AuthenticationSchemes = AuthenticationSchemes.Basic;
             listener.Start();
+            string credentials = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(args[1] + ":" + args[2]));
             Console.WriteLine("Razítkovací server běží: " + args[0]);
             for (long serial = 1; ; serial++)
             {
                 HttpListenerContext context = listener.GetContext();
-                HttpListenerBasicIdentity identity = (HttpListenerBasicIdentity)context.User.Identity;
-                if (identity.Name != args[1] || identity.Password != args[2])
+                // The query is read before any answer: Mono's own Basic challenge leaves it unread,
+                // and the client's retry on the same connection then hangs now and then.
+                TimeStampRequest request = new TimeStampRequest(context.Request.InputStream);
+                if (context.Request.Headers["Authorization"] != credentials)
                 {
                     context.Response.StatusCode = 401;
+                    context.Response.AddHeader("WWW-Authenticate", "Basic realm=\"razitko\"");
                     context.Response.Close();
                     continue;
                 }
-                TimeStampResponse response = respGen.Generate(new TimeStampRequest(context.Request.InputStream), BigInteger.ValueOf(serial), DateTime.UtcNow);
+                TimeStampResponse response = respGen.Generate(request, BigInteger.ValueOf(serial), DateTime.UtcNow);
                 byte[] reply = response.GetEncoded();
                 context.Response.ContentType = "application/timestamp-reply";
                 context.Response.Close(reply, false);
