@@ -497,6 +497,10 @@ namespace GalvoNor
                         {
                             vypsatChybu(ce.Message, ref logText);
                         }
+                        catch (XmlException xe)
+                        {
+                            vypsatChybu(xe.Message, ref logText);
+                        }
                     }
                     else
                     {

@@ -164,13 +164,16 @@ namespace GalvoNor.Tests
         public void XmlErrorsAreLogged()
         {
             string expired = MakeCert("/C=CZ/CN=Xml Propadly/SN=Propadly", "-1");
-            string input = NewFile("chyby.xml", "<doc/>");
+            string valid = MakeCert("/C=CZ/CN=Xml Chybny/SN=Chybny");
+            // Not well-formed: only the valid certificate gets as far as reading it.
+            string input = NewFile("chyby.xml", "<doc>");
             Start("-log", "-cert:0BADC0DE", "-xml:" + input, "-cert:" + expired, "-xml:" + input,
-                "-xml:" + NewFile("chyby.txt", "<doc/>"), "-xml:" + Path.Combine(dir, "chybi.xml"));
+                "-xml:" + NewFile("chyby.txt", "<doc/>"), "-xml:" + Path.Combine(dir, "chybi.xml"), "-cert:" + valid, "-xml:" + input);
             string[] log = File.ReadAllLines(Path.Combine(dir, "chyby_sign_error.log"));
             Assert.Equal("Certifikát '0BADC0DE' nebyl mezi osobními certifikáty nalezen.", log[0]);
             Assert.StartsWith("Certifikát '" + expired + "' je propadlý (platnost do ", log[1]);
-            Assert.Equal(new[] { "Soubor nebyl nalezen, nebo to není XML.", "Soubor nebyl nalezen, nebo to není XML." }, log.Skip(2));
+            Assert.Equal(new[] { "Soubor nebyl nalezen, nebo to není XML.", "Soubor nebyl nalezen, nebo to není XML." }, log.Skip(2).Take(2));
+            Assert.Equal(5, log.Length);
             Assert.False(File.Exists(Path.Combine(dir, "chyby_signed.xml")));
         }
 
