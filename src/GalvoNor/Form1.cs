@@ -714,6 +714,14 @@ namespace GalvoNor
                         {
                             vypsatChybu(ce.Message, ref logText);
                         }
+                        catch (ArgumentNullException ae)
+                        {
+                            vypsatChybu(ae.Message, ref logText);
+                        }
+                        catch (WebException we)
+                        {
+                            vypsatChybu(we.Message, ref logText);
+                        }
                     }
                 }
 

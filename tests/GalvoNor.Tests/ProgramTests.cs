@@ -264,6 +264,12 @@ namespace GalvoNor.Tests
             WithTimestampServer(untrusted, sign);
             Assert.True(File.Exists(p7s + ".tsr"));
             Assert.Equal("Nepodařilo se ověřit certifikát razítka.", File.ReadAllText(log));
+
+            // No -tsurl, then a server that refuses the missing credentials: both errors are
+            // logged, and the signature is still written.
+            WithTimestampServer(tsa, url => Start("-log", "-cert:" + serial, "-dsign:" + input, "-tsurl:" + url, "-dsign:" + input));
+            Assert.True(File.Exists(p7s));
+            Assert.Contains("(401)", File.ReadAllText(log));
         }
     }
 }
