@@ -336,7 +336,7 @@ namespace GalvoNor
                     Console.WriteLine("Spuštěno zrušení označení aliasem pro všechny certifikáty:");
                     now = DateTime.Now;
                     X509Store st = new X509Store(StoreName.My);
-                    st.Open(OpenFlags.ReadOnly);
+                    st.Open(OpenFlags.ReadWrite);
                     X509Certificate2Collection collection0 = seznamCertifikátů(st);
                     foreach (X509Certificate2 cert in collection0)
                     {
