@@ -211,9 +211,9 @@ namespace GalvoNor
                         Console.WriteLine("Zapsáno do výstupního souboru:");
                         Console.WriteLine(outputName);
                     }
-                    catch (CryptographicException ce)
+                    catch (Exception exc)
                     {
-                        Console.WriteLine(ce.Message);
+                        Console.WriteLine(exc.Message);
                     }
                 }
 
@@ -287,9 +287,9 @@ namespace GalvoNor
                         Console.WriteLine("Zapsáno do výstupního souboru:");
                         Console.WriteLine(outputName);
                     }
-                    catch (CryptographicException ce)
+                    catch (Exception exc)
                     {
-                        Console.WriteLine(ce.Message);
+                        Console.WriteLine(exc.Message);
                     }
                 }
 
@@ -745,9 +745,9 @@ namespace GalvoNor
                     {
                         System.IO.File.WriteAllText(logFileName, logText);
                     }
-                    catch (CryptographicException ce)
+                    catch (Exception exc)
                     {
-                        Console.WriteLine(ce.Message);
+                        Console.WriteLine(exc.Message);
                     }
                 }
             }
