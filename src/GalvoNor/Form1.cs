@@ -843,7 +843,8 @@ namespace GalvoNor
         public static void SignXmlFile(string FileName, string SignedFileName, RSA Key)
         {
             XmlDocument xmlDoc = new XmlDocument();
-            xmlDoc.Load(new XmlTextReader(FileName));
+            using (XmlTextReader reader = new XmlTextReader(FileName))
+                xmlDoc.Load(reader);
             SignedXml signedXml = new SignedXml(xmlDoc);
             signedXml.SigningKey = Key;
             Reference reference = new Reference();
