@@ -134,7 +134,7 @@ namespace GalvoNor
                 if (s.StartsWith("-list:") && (s.Length > 6))
                 {
                     string outputName;
-                    string text1;
+                    string line;
                     string fileText;
                     string dateFormat;
                     Console.WriteLine("Spuštěn výpis osobních certifikátů:");
@@ -145,8 +145,8 @@ namespace GalvoNor
                     // Only the current user's personal store is listed.
                     X509Store st = new X509Store(StoreName.My);
                     st.Open(OpenFlags.ReadOnly);
-                    X509Certificate2Collection collection0 = seznamCertifikátů(st);
-                    foreach (X509Certificate2 cert in collection0)
+                    X509Certificate2Collection certificates = seznamCertifikátů(st);
+                    foreach (X509Certificate2 cert in certificates)
                     {
                         // The expiration string is local time, so it is compared with
                         // DateTime.Now, not UtcNow.
@@ -161,9 +161,9 @@ namespace GalvoNor
                                 // this sets certNameCN to "A" and numCert to 1. A part without a
                                 // value after "=" is ignored.
                                 string[] arrayAll = cert.Subject.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
-                                foreach (string kin in arrayAll)
+                                foreach (string part in arrayAll)
                                 {
-                                    string[] arrayOne = kin.Split(new string[] { "=" }, StringSplitOptions.RemoveEmptyEntries);
+                                    string[] arrayOne = part.Split(new string[] { "=" }, StringSplitOptions.RemoveEmptyEntries);
                                     if (arrayOne.Length > 1)
                                     {
                                         string key = arrayOne[0].Trim().ToUpper();
@@ -191,8 +191,8 @@ namespace GalvoNor
                                     DateTime effectiveDate = Convert.ToDateTime(cert.GetEffectiveDateString());
                                     // Line format: serial;valid-from;valid-to;CN, with dates
                                     // formatted as d.M.yyyy H:mm:ss.
-                                    text1 = cert.SerialNumber + ";" + effectiveDate.ToString(dateFormat) + ";" + dateExpiration.ToString(dateFormat) + ";" + certNameCN;
-                                    fileText = fileText + text1;
+                                    line = cert.SerialNumber + ";" + effectiveDate.ToString(dateFormat) + ";" + dateExpiration.ToString(dateFormat) + ";" + certNameCN;
+                                    fileText = fileText + line;
                                     Console.WriteLine("  OK: " + cert.Subject);
                                 }
                                 else
@@ -222,7 +222,7 @@ namespace GalvoNor
                 if (s.StartsWith("-listServ:") && (s.Length > 10))
                 {
                     string outputName;
-                    string text1;
+                    string line;
                     string fileText;
                     string dateFormat;
                     Console.WriteLine("Spuštěn výpis certifikátů klient-server:");
@@ -233,8 +233,8 @@ namespace GalvoNor
                     dateFormat = "d.M.yyyy H:mm:ss";
                     X509Store st = new X509Store(StoreName.My);
                     st.Open(OpenFlags.ReadOnly);
-                    X509Certificate2Collection collection0 = seznamCertifikátů(st);
-                    foreach (X509Certificate2 cert in collection0)
+                    X509Certificate2Collection certificates = seznamCertifikátů(st);
+                    foreach (X509Certificate2 cert in certificates)
                     {
                         DateTime dateExpiration = Convert.ToDateTime(cert.GetExpirationDateString());
                         if (cert.HasPrivateKey)
@@ -244,9 +244,9 @@ namespace GalvoNor
                                 int numCert = 0;
                                 string certNameCN = "";
                                 string[] arrayAll = cert.Subject.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
-                                foreach (string kin in arrayAll)
+                                foreach (string part in arrayAll)
                                 {
-                                    string[] arrayOne = kin.Split(new string[] { "=" }, StringSplitOptions.RemoveEmptyEntries);
+                                    string[] arrayOne = part.Split(new string[] { "=" }, StringSplitOptions.RemoveEmptyEntries);
                                     if (arrayOne.Length > 1)
                                     {
                                         string key = arrayOne[0].Trim().ToUpper();
@@ -267,8 +267,8 @@ namespace GalvoNor
                                         fileText = fileText + Environment.NewLine;
                                     }
                                     DateTime effectiveDate = Convert.ToDateTime(cert.GetEffectiveDateString());
-                                    text1 = cert.SerialNumber + ";" + effectiveDate.ToString(dateFormat) + ";" + dateExpiration.ToString(dateFormat) + ";" + certNameCN;
-                                    fileText = fileText + text1;
+                                    line = cert.SerialNumber + ";" + effectiveDate.ToString(dateFormat) + ";" + dateExpiration.ToString(dateFormat) + ";" + certNameCN;
+                                    fileText = fileText + line;
                                     Console.WriteLine("  OK: " + cert.Subject);
                                 }
                                 else
@@ -304,8 +304,8 @@ namespace GalvoNor
                     // The store is opened for writing because the FriendlyName changes below are
                     // meant to be stored.
                     st.Open(OpenFlags.ReadWrite);
-                    X509Certificate2Collection collection0 = seznamCertifikátů(st);
-                    foreach (X509Certificate2 cert in collection0)
+                    X509Certificate2Collection certificates = seznamCertifikátů(st);
+                    foreach (X509Certificate2 cert in certificates)
                     {
                         DateTime dateExpiration = Convert.ToDateTime(cert.GetExpirationDateString());
                         if (cert.HasPrivateKey)
@@ -337,8 +337,8 @@ namespace GalvoNor
                     now = DateTime.Now;
                     X509Store st = new X509Store(StoreName.My);
                     st.Open(OpenFlags.ReadWrite);
-                    X509Certificate2Collection collection0 = seznamCertifikátů(st);
-                    foreach (X509Certificate2 cert in collection0)
+                    X509Certificate2Collection certificates = seznamCertifikátů(st);
+                    foreach (X509Certificate2 cert in certificates)
                     {
                         // Unlike -setAlias, this ignores expiry and the presence of a private key.
                         if (cert.FriendlyName == "Aktivni pro DRANETRA")
@@ -372,8 +372,8 @@ namespace GalvoNor
                     {
                         // Removes the four-character extension: "a.xml" gives "a_signed.xml" and,
                         // with -log, "a_sign_error.log".
-                        string s7 = fileInput.Substring(0, fileInput.Length - 4);
-                        string fileOutput = s7 + "_signed.xml";
+                        string fileBase = fileInput.Substring(0, fileInput.Length - 4);
+                        string fileOutput = fileBase + "_signed.xml";
                         // An old output is deleted first, so a failed run leaves no stale signed
                         // file.
                         if (System.IO.File.Exists(fileOutput))
@@ -384,7 +384,7 @@ namespace GalvoNor
                         {
                             // Only the last -xml or -dsign decides the log file name. The log is
                             // written once, after all arguments have been processed.
-                            logFileName = s7 + "_sign_error.log";
+                            logFileName = fileBase + "_sign_error.log";
                             Console.WriteLine("Název LOG souboru: '" + logFileName + "'");
                             if (System.IO.File.Exists(logFileName))
                             {
@@ -402,16 +402,16 @@ namespace GalvoNor
                                 Console.WriteLine("Načítání certifikátu 'SN=" + osCert + "' z parametru:");
                                 // The lookup must match exactly one certificate. Zero or several
                                 // matches are reported and nothing is signed.
-                                X509Certificate2Collection collection1 = st.Certificates.Find(X509FindType.FindBySerialNumber, osCert, false);
-                                if (collection1.Count == 1)
+                                X509Certificate2Collection found = st.Certificates.Find(X509FindType.FindBySerialNumber, osCert, false);
+                                if (found.Count == 1)
                                 {
-                                    X509Certificate2 cert1 = collection1[0];
-                                    DateTime dateExpiration = Convert.ToDateTime(cert1.GetExpirationDateString());
-                                    if (cert1.HasPrivateKey)
+                                    X509Certificate2 cert = found[0];
+                                    DateTime dateExpiration = Convert.ToDateTime(cert.GetExpirationDateString());
+                                    if (cert.HasPrivateKey)
                                     {
                                         if (dateExpiration > now)
                                         {
-                                            rsaKey = cert1.GetRSAPrivateKey();
+                                            rsaKey = cert.GetRSAPrivateKey();
                                             Console.WriteLine("Certifikát je platný");
                                         }
                                         else
@@ -424,7 +424,7 @@ namespace GalvoNor
                                         vypsatChybu("Certifikát '" + osCert + "' neobsahuje privátní klíč.", ref logText);
                                     }
                                 }
-                                else if (collection1.Count < 1)
+                                else if (found.Count < 1)
                                 {
                                     vypsatChybu("Certifikát '" + osCert + "' nebyl mezi osobními certifikáty nalezen.", ref logText);
                                 }
@@ -442,8 +442,8 @@ namespace GalvoNor
                                 formCert.cbCert.Items.Clear();
                                 // rsaKeys and the combo items are filled in step, so an item's
                                 // index selects its own key.
-                                X509Certificate2Collection collection0 = seznamCertifikátů(st);
-                                foreach (X509Certificate2 cert in collection0)
+                                X509Certificate2Collection certificates = seznamCertifikátů(st);
+                                foreach (X509Certificate2 cert in certificates)
                                 {
                                     DateTime dateExpiration = Convert.ToDateTime(cert.GetExpirationDateString());
                                     if (cert.HasPrivateKey)
@@ -555,16 +555,16 @@ namespace GalvoNor
                             if (osCert != null)
                             {
                                 Console.WriteLine("Načítání certifikátu 'SN=" + osCert + "' z parametru:");
-                                X509Certificate2Collection collection1 = st.Certificates.Find(X509FindType.FindBySerialNumber, osCert, false);
-                                if (collection1.Count == 1)
+                                X509Certificate2Collection found = st.Certificates.Find(X509FindType.FindBySerialNumber, osCert, false);
+                                if (found.Count == 1)
                                 {
-                                    X509Certificate2 cert1 = collection1[0];
-                                    DateTime dateExpiration = Convert.ToDateTime(cert1.GetExpirationDateString());
-                                    if (cert1.HasPrivateKey)
+                                    X509Certificate2 cert = found[0];
+                                    DateTime dateExpiration = Convert.ToDateTime(cert.GetExpirationDateString());
+                                    if (cert.HasPrivateKey)
                                     {
                                         if (dateExpiration > now)
                                         {
-                                            osCertData = cert1;
+                                            osCertData = cert;
                                             Console.WriteLine("Certifikát je platný");
                                         }
                                         else
@@ -577,7 +577,7 @@ namespace GalvoNor
                                         vypsatChybu("Certifikát '" + osCert + "' neobsahuje privátní klíč.", ref logText);
                                     }
                                 }
-                                else if (collection1.Count < 1)
+                                else if (found.Count < 1)
                                 {
                                     vypsatChybu("Certifikát '" + osCert + "' nebyl mezi osobními certifikáty nalezen.", ref logText);
                                 }
@@ -595,8 +595,8 @@ namespace GalvoNor
                                 // in the XML branch.
                                 List<X509Certificate2> certDatas = new List<X509Certificate2>();
                                 formCert.cbCert.Items.Clear();
-                                X509Certificate2Collection collection0 = seznamCertifikátů(st);
-                                foreach (X509Certificate2 cert in collection0)
+                                X509Certificate2Collection certificates = seznamCertifikátů(st);
+                                foreach (X509Certificate2 cert in certificates)
                                 {
                                     DateTime dateExpiration = Convert.ToDateTime(cert.GetExpirationDateString());
                                     if (cert.HasPrivateKey)
@@ -665,20 +665,20 @@ namespace GalvoNor
                                 TimeStampRequest timeStampRequest = timeStampRequestGen.Generate(TspAlgorithms.Sha256, digest, nonce);
                                 byte[] requestBytes = timeStampRequest.GetEncoded();
                                 // Call the communications layer
-                                HttpWebRequest cer = (HttpWebRequest)WebRequest.Create(tsUrl);
-                                cer.Credentials = new NetworkCredential(tsUser, tsPass);
-                                cer.Method = "POST";
-                                cer.ContentType = "application/timestamp-query";
-                                cer.ContentLength = requestBytes.Length;
-                                Stream din = cer.GetRequestStream();
-                                din.Write(requestBytes, 0, requestBytes.Length);
-                                din.Close();
-                                HttpWebResponse response = (HttpWebResponse)cer.GetResponse();
-                                BufferedStream bis = new BufferedStream(response.GetResponseStream());
+                                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(tsUrl);
+                                request.Credentials = new NetworkCredential(tsUser, tsPass);
+                                request.Method = "POST";
+                                request.ContentType = "application/timestamp-query";
+                                request.ContentLength = requestBytes.Length;
+                                Stream requestStream = request.GetRequestStream();
+                                requestStream.Write(requestBytes, 0, requestBytes.Length);
+                                requestStream.Close();
+                                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                                BufferedStream responseStream = new BufferedStream(response.GetResponseStream());
                                 // Handle the response
-                                TimeStampResponse timeStampResponse = new TimeStampResponse(bis);
+                                TimeStampResponse timeStampResponse = new TimeStampResponse(responseStream);
                                 int stNum = timeStampResponse.Status;
-                                bis.Close();
+                                responseStream.Close();
 
                                 bool tsMatches = true;
                                 try
@@ -700,12 +700,12 @@ namespace GalvoNor
                                     byte[] tsrEncoded = timeStampResponse.GetEncoded();
                                     System.IO.File.WriteAllBytes(fileTsr, tsrEncoded);
 
-                                    string logText1 = null;
+                                    string stampLogText = null;
                                     // The .tsr is already on disk at this point. A failed token or
                                     // chain check is only reported.
-                                    if (!kontrolaRazítka(tsrEncoded, ref logText1))
+                                    if (!kontrolaRazítka(tsrEncoded, ref stampLogText))
                                     {
-                                        vypsatChybu(logText1, ref logText);
+                                        vypsatChybu(stampLogText, ref logText);
                                     }
                                 }
                             }
