@@ -331,7 +331,7 @@ namespace GalvoNor
                     st.Close();
                 }
 
-                else if ((s == "-cleanAlias"))
+                else if (s == "-cleanAlias")
                 {
                     Console.WriteLine("Spuštěno zrušení označení aliasem pro všechny certifikáty:");
                     now = DateTime.Now;
@@ -677,7 +677,6 @@ namespace GalvoNor
                                 BufferedStream responseStream = new BufferedStream(response.GetResponseStream());
                                 // Handle the response
                                 TimeStampResponse timeStampResponse = new TimeStampResponse(responseStream);
-                                int stNum = timeStampResponse.Status;
                                 responseStream.Close();
 
                                 bool tsMatches = true;
@@ -831,9 +830,7 @@ namespace GalvoNor
 
         private static X509Certificate2Collection seznamCertifikátů(X509Store store)
         {
-            X509Certificate2Collection collection;
-            collection = store.Certificates;
-            return collection;
+            return store.Certificates;
         }
 
         /// <summary>
