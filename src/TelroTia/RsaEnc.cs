@@ -21,9 +21,9 @@ namespace TelroTia
                     ((Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair)new PemReader(privateKeyTextReader).
                         ReadObject()).Private;
                 RSAParameters parms = DotNetUtilities.ToRSAParameters((Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters)privateKeyParams);
-                var x = new RSACryptoServiceProvider();
-                x.ImportParameters(parms);
-                return x;
+                var rsa = new RSACryptoServiceProvider();
+                rsa.ImportParameters(parms);
+                return rsa;
             }
         }
 
@@ -37,9 +37,9 @@ namespace TelroTia
                         (Org.BouncyCastle.Crypto.Parameters.RsaKeyParameters)new PemReader(publicKeyTextReader).
                         ReadObject();
                 RSAParameters parms = DotNetUtilities.ToRSAParameters(publicKeyParam);
-                var x = new RSACryptoServiceProvider();
-                x.ImportParameters(parms);
-                return x;
+                var rsa = new RSACryptoServiceProvider();
+                rsa.ImportParameters(parms);
+                return rsa;
             }
         }
     }
